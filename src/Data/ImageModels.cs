@@ -1,0 +1,71 @@
+using System;
+
+namespace Gartetix.GartetixX.Data
+{
+    /// <summary>
+    /// The stored bytes of an image: the imported original, an optional modified version and a thumbnail.
+    /// </summary>
+    public class BinaryImage
+    {
+        public byte[] OriginalImage { get; set; }
+        public byte[] ModifiedImage { get; set; }
+        public byte[] ThumbnailImage { get; set; }
+
+        /// <summary>
+        /// The modified bytes when there are any, else the original.
+        /// </summary>
+        public byte[] ModifiedOrOriginalImage
+        {
+            get { return ModifiedImage != null && ModifiedImage.Length > 0 ? ModifiedImage : OriginalImage; }
+        }
+
+        public byte[] ModifiedOrOriginalImage_ForReport
+        {
+            get { return ModifiedOrOriginalImage; }
+        }
+
+        public DateTime CreationDate { get; set; }
+        public int CreatedByID { get; set; }
+        public DateTime LastModifiedDate { get; set; }
+        public int LastModifiedByID { get; set; }
+    }
+
+    /// <summary>
+    /// Common fields of the image records.
+    /// </summary>
+    public class ImageBase
+    {
+        public string ImageFullPath { get; set; }
+        public string ImageNameCustomized { get; set; }
+        public int SortingNumber { get; set; }
+        public BinaryImage BinaryImage { get; set; }
+
+        /// <summary>
+        /// Byte length of the stored OriginalImage.
+        /// </summary>
+        public int ImageFileSize { get; set; }
+
+        public DateTime CreationDate { get; set; }
+        public int CreatedByID { get; set; }
+        public DateTime LastModifiedDate { get; set; }
+        public int LastModifiedByID { get; set; }
+    }
+
+    public class ReportItemImage : ImageBase
+    {
+        public ImageLayoutSetting ImageLayoutSetting { get; set; }
+        public bool ImagePositionIsHeaderOrBeforeText { get; set; }
+    }
+
+    public class TaskItemImage : ImageBase
+    {
+        public string Code { get; set; }
+    }
+
+    public class HeaderFooterImageBase : ImageBase
+    {
+        public HeaderOrFooter ImagePositionIsHeaderOrFooter { get; set; }
+        public bool PrintToEdge { get; set; }
+        public Alignment HorizontalAlignment { get; set; }
+    }
+}
