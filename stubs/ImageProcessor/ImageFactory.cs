@@ -64,17 +64,10 @@ namespace ImageProcessor
                 ExifPropertyItems[item.Id] = item;
             }
 
+            // A picture drawn in memory has no file format; it is carried as JPEG.
             var format = image.RawFormat;
-            if (format.Equals(ImageFormat.Jpeg))
-            {
-                CurrentImageFormat = new JpegFormat();
-            }
-            else
-            {
-                // A picture drawn in memory has no file format; PNG keeps it as drawn.
-                var fileFormats = new[] { ImageFormat.Png, ImageFormat.Bmp, ImageFormat.Gif };
-                CurrentImageFormat = new LoadedImageFormat(fileFormats.Contains(format) ? format : ImageFormat.Png);
-            }
+            var otherFormats = new[] { ImageFormat.Png, ImageFormat.Bmp, ImageFormat.Gif };
+            CurrentImageFormat = otherFormats.Contains(format) ? new LoadedImageFormat(format) : new JpegFormat();
 
             Replace(CopyResolution(new Bitmap(image), image));
             return this;
