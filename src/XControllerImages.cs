@@ -365,10 +365,9 @@ namespace Gartetix.GartetixX.ImageHandling
             {
                 try
                 {
-                    // Reading this property is done only for its side effect. The value in t is
-                    // never used afterwards.
                     var t = aSourceImageBase.BinaryImage.ModifiedOrOriginalImage_ForReport; // Workaround, invokes correction-process for modified images that are/were too big
                     imgF = new ImageProcessor.ImageFactory(false);
+                    imgF.Load(t);
                     string path;
                     success = ImageTools.SaveImageToTemp(RightsManager.UserEnvironment, imgF, out path, out aStatus);
                     if (success)

@@ -1,7 +1,6 @@
 using Gartetix.GartetixX.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.IO;
 using Xunit;
 
 namespace Gartetix.GartetixX.ImageHandling.Tests
@@ -34,12 +33,8 @@ namespace Gartetix.GartetixX.ImageHandling.Tests
 
             Assert.True(lSuccess);
             Assert.Equal(Status_ImageHandling.OK, lStatus);
-            using (var lOriginal = Image.FromStream(new MemoryStream(lBinaryImage.OriginalImage)))
-            using (var lThumbnail = Image.FromStream(new MemoryStream(lBinaryImage.ThumbnailImage)))
-            {
-                Assert.Equal(new Size(300, 200), lOriginal.Size);
-                Assert.Equal(new Size(120, 80), lThumbnail.Size);
-            }
+            Assert.Equal(new Size(300, 200), SignedInUser.SizeOf(lBinaryImage.OriginalImage));
+            Assert.Equal(new Size(120, 80), SignedInUser.SizeOf(lBinaryImage.ThumbnailImage));
         }
     }
 }

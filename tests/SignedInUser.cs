@@ -55,5 +55,13 @@ namespace Gartetix.GartetixX.ImageHandling.Tests
             }
             return lPath;
         }
+
+        public static Size SizeOf(byte[] aPicture)
+        {
+            using (var lImage = Image.FromStream(new MemoryStream(aPicture)))
+            {
+                return lImage.Size;
+            }
+        }
     }
 }

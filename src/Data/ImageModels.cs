@@ -1,4 +1,7 @@
+using Gartetix.GartetixX.ImageHandling;
+using Gartetix.GartetixX.Tools;
 using System;
+using System.Drawing;
 
 namespace Gartetix.GartetixX.Data
 {
@@ -19,9 +22,28 @@ namespace Gartetix.GartetixX.Data
             get { return ModifiedImage != null && ModifiedImage.Length > 0 ? ModifiedImage : OriginalImage; }
         }
 
+        /// <summary>
+        /// ModifiedOrOriginalImage for a report: modified bytes are first brought through the
+        /// same size and quality step as every import, so a modified picture that is or was too
+        /// big is corrected in place.
+        /// </summary>
         public byte[] ModifiedOrOriginalImage_ForReport
         {
-            get { return ModifiedOrOriginalImage; }
+            get
+            {
+                if (ModifiedImage != null && ModifiedImage.Length > 0)
+                {
+                    CurrentUserEnvironment lEnvironment = RightsManager.UserEnvironment;
+                    if (XControllerImages.GetImageFromBinaryImage(lEnvironment, this, out Status_ImageHandling lStatus, out Image lImage))
+                    {
+                        using (lImage)
+                        {
+                            XControllerImages.SetBinaryModelNewImageFromImage(lEnvironment, lImage, this, out BinaryImage lCorrectedImage, out lStatus, false, false);
+                        }
+                    }
+                }
+                return ModifiedOrOriginalImage;
+            }
         }
 
         public DateTime CreationDate { get; set; }
