@@ -37,9 +37,7 @@ namespace Gartetix.GartetixX.ImageHandling.Tests
         /// </summary>
         public static string Draw(string aFileName, int aWidth, int aHeight, ImageFormat aFormat, bool aNoisy = false)
         {
-            string lFolder = Path.Combine(Path.GetTempPath(), "ImageHandlingTests", Guid.NewGuid().ToString());
-            Directory.CreateDirectory(lFolder);
-            string lPath = Path.Combine(lFolder, aFileName);
+            string lPath = Path.Combine(NewFolder(), aFileName);
             var lRandom = new Random(1);
             using (var lBitmap = new Bitmap(aWidth, aHeight))
             {
@@ -54,6 +52,22 @@ namespace Gartetix.GartetixX.ImageHandling.Tests
                 lBitmap.Save(lPath, aFormat);
             }
             return lPath;
+        }
+
+        /// <summary>
+        /// The bytes of a drawn JPEG picture.
+        /// </summary>
+        public static byte[] DrawBytes(int aWidth, int aHeight)
+        {
+            return File.ReadAllBytes(Draw("picture.jpg", aWidth, aHeight, ImageFormat.Jpeg));
+        }
+
+        /// <summary>
+        /// A new, empty folder outside the gartetixX temp folder.
+        /// </summary>
+        public static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ImageHandlingTests", Guid.NewGuid().ToString())).FullName;
         }
 
         public static Size SizeOf(byte[] aPicture)
