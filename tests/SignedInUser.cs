@@ -41,12 +41,12 @@ namespace Gartetix.GartetixX.ImageHandling.Tests
             var lRandom = new Random(1);
             using (var lBitmap = new Bitmap(aWidth, aHeight))
             {
-                for (int x = 0; x < aWidth; x++)
+                for (int lX = 0; lX < aWidth; lX++)
                 {
-                    for (int y = 0; y < aHeight; y++)
+                    for (int lY = 0; lY < aHeight; lY++)
                     {
                         int lNoise = aNoisy ? lRandom.Next(64) : 0;
-                        lBitmap.SetPixel(x, y, Color.FromArgb((x * 255 / aWidth + lNoise) % 256, (y * 255 / aHeight + lNoise) % 256, 128));
+                        lBitmap.SetPixel(lX, lY, Color.FromArgb((lX * 255 / aWidth + lNoise) % 256, (lY * 255 / aHeight + lNoise) % 256, 128));
                     }
                 }
                 lBitmap.Save(lPath, aFormat);

@@ -105,7 +105,7 @@ namespace ImageProcessor
             return this;
         }
 
-        public ImageFactory Resolution(int horizontal, int vertical, PropertyTagResolutionUnit unit = PropertyTagResolutionUnit.Inch)
+        public ImageFactory Resolution(int horizontal, int vertical, PropertyTagResolutionUnit unit)
         {
             float toInch = unit == PropertyTagResolutionUnit.Cm ? 2.54f : 1f;
             ((Bitmap)Image).SetResolution(horizontal * toInch, vertical * toInch);
