@@ -19,7 +19,12 @@ namespace Gartetix.GartetixX.Data
         /// </summary>
         public byte[] ModifiedOrOriginalImage
         {
-            get { return ModifiedImage != null && ModifiedImage.Length > 0 ? ModifiedImage : OriginalImage; }
+            get { return HasModifiedImage ? ModifiedImage : OriginalImage; }
+        }
+
+        private bool HasModifiedImage
+        {
+            get { return ModifiedImage != null && ModifiedImage.Length > 0; }
         }
 
         /// <summary>
@@ -31,7 +36,7 @@ namespace Gartetix.GartetixX.Data
         {
             get
             {
-                if (ModifiedImage != null && ModifiedImage.Length > 0)
+                if (HasModifiedImage)
                 {
                     CurrentUserEnvironment lEnvironment = RightsManager.UserEnvironment;
                     if (XControllerImages.GetImageFromBinaryImage(lEnvironment, this, out Status_ImageHandling lStatus, out Image lImage))
