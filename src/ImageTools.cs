@@ -473,15 +473,15 @@ namespace Gartetix.GartetixX.ImageHandling
                                     {
                                         if (lFileInfo.Length > lIdealFileSize * 1.25f)
                                         {
-                                            lQuality -= 10;
+                                            lQuality -= 25;
                                         }
                                         else if (lFileInfo.Length > lIdealFileSize * 1.1f)
                                         {
-                                            lQuality -= 5;
+                                            lQuality -= 10;
                                         }
                                         else
                                         {
-                                            lQuality -= 25;
+                                            lQuality -= 5;
                                         }
                                     }
                                     else if (lQuality > 10)
