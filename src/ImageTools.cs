@@ -154,6 +154,11 @@ namespace Gartetix.GartetixX.ImageHandling
                     }
                 }
             }
+            else
+            {
+                aStatus = Status_ImageHandling.NullImageReceived;
+                lRet = false;
+            }
 
             return lRet;
         }
