@@ -222,6 +222,15 @@ namespace Gartetix.GartetixX.ImageHandling
                     if (aStatus == Status_ImageHandling.OK) aStatus = Status_ImageHandling.API_CRITICAL_ERROR;
                     success = false;
                 }
+                finally
+                {
+                    if (imageFactory != null)
+                    {
+                        if (imageFactory.Image != null)
+                            imageFactory.Image.Dispose();
+                        imageFactory.Dispose();
+                    }
+                }
             }
             else
             {
@@ -340,6 +349,15 @@ namespace Gartetix.GartetixX.ImageHandling
                     aEnvironment.Log(ErrorLogLevel.ERROR, "XControllerImages.CreateAddressBinaryFromImage", "Error while creating AddressBinaryArray from Image.", e);
                     success = false;
                 }
+                finally
+                {
+                    if (imageFactory != null)
+                    {
+                        if (imageFactory.Image != null)
+                            imageFactory.Image.Dispose();
+                        imageFactory.Dispose();
+                    }
+                }
             }
 
             return success;
@@ -384,6 +402,15 @@ namespace Gartetix.GartetixX.ImageHandling
                         aStatus = Status_ImageHandling.API_CRITICAL_ERROR;
                     aEnvironment.Log(ErrorLogLevel.ERROR, "XControllerImages.CreateReportItemImageFromImageBase", "Error creating new ReportItemImage from ImageBase.", e);
                     success = false;
+                }
+                finally
+                {
+                    if (imgF != null)
+                    {
+                        if (imgF.Image != null)
+                            imgF.Image.Dispose();
+                        imgF.Dispose();
+                    }
                 }
             }
             else
