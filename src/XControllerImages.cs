@@ -378,19 +378,19 @@ namespace Gartetix.GartetixX.ImageHandling
             aStatus = Status_ImageHandling.OK;
 
             bool success = true;
-            ImageProcessor.ImageFactory imgF = null;
+            ImageProcessor.ImageFactory imageFactory = null;
             if (aSourceImageBase != null && aSourceImageBase.BinaryImage != null)
             {
                 try
                 {
-                    var t = aSourceImageBase.BinaryImage.ModifiedOrOriginalImage_ForReport; // Workaround, invokes correction-process for modified images that are/were too big
-                    imgF = new ImageProcessor.ImageFactory(false);
-                    imgF.Load(t);
+                    var reportImageBytes = aSourceImageBase.BinaryImage.ModifiedOrOriginalImage_ForReport; // Workaround, invokes correction-process for modified images that are/were too big
+                    imageFactory = new ImageProcessor.ImageFactory(false);
+                    imageFactory.Load(reportImageBytes);
                     string path;
-                    success = ImageTools.SaveImageToTemp(RightsManager.UserEnvironment, imgF, out path, out aStatus);
+                    success = ImageTools.SaveImageToTemp(RightsManager.UserEnvironment, imageFactory, out path, out aStatus);
                     if (success)
                     {
-                        imgF.Load(path);
+                        imageFactory.Load(path);
                         success = CreateImageModelFromFile(RightsManager.UserEnvironment, path, aLayoutSetting, aIsBeforeText, aSortingNumber, out aReportItemImage, out aStatus);
                         aReportItemImage.ImageFullPath = aSourceImageBase.ImageFullPath;
                         aReportItemImage.ImageNameCustomized = Path.GetFileName(aSourceImageBase.ImageFullPath);
@@ -405,11 +405,11 @@ namespace Gartetix.GartetixX.ImageHandling
                 }
                 finally
                 {
-                    if (imgF != null)
+                    if (imageFactory != null)
                     {
-                        if (imgF.Image != null)
-                            imgF.Image.Dispose();
-                        imgF.Dispose();
+                        if (imageFactory.Image != null)
+                            imageFactory.Image.Dispose();
+                        imageFactory.Dispose();
                     }
                 }
             }
