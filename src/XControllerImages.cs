@@ -668,7 +668,7 @@ namespace Gartetix.GartetixX.ImageHandling
                                 // File.Exists already passed, so aUsePath is never blank here and
                                 // the second argument is always false.
                                 aUsePath = FileTools.CreateGartetixXTempFolder("Images",
-                                 (string.IsNullOrWhiteSpace(aUsePath)? true : false),
+                                 string.IsNullOrWhiteSpace(aUsePath),
                                  "jpg",
                                  Path.GetFileName(aUsePath));
                                 image.Write(aUsePath);
