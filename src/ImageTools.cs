@@ -746,22 +746,21 @@ namespace Gartetix.GartetixX.ImageHandling
         /// Decides by file extension only, case-insensitively, and never reads the contents. Null,
         /// empty or blank names return false.
         /// </summary>
-        public static bool CheckIfFileIsImage(string lFileName)
+        public static bool CheckIfFileIsImage(string aFileName)
         {
             bool lRet = false;
-            if (!string.IsNullOrWhiteSpace(lFileName))
+            if (!string.IsNullOrWhiteSpace(aFileName))
             {
-                string lFileExtension = Path.GetExtension(lFileName).ToLower();
+                string lFileExtension = Path.GetExtension(aFileName).ToLower();
 
-                              
                 if (
-                    lFileExtension.ToLower() == ".jpg" ||
-                    lFileExtension.ToLower() == ".jpeg" ||
-                    lFileExtension.ToLower() == ".png" ||
-                    lFileExtension.ToLower() == ".bmp" ||
-                    lFileExtension.ToLower() == ".gif" ||
-                    lFileExtension.ToLower() == ".heic" ||
-                    lFileExtension.ToLower() == ".heif"
+                    lFileExtension == ".jpg" ||
+                    lFileExtension == ".jpeg" ||
+                    lFileExtension == ".png" ||
+                    lFileExtension == ".bmp" ||
+                    lFileExtension == ".gif" ||
+                    lFileExtension == ".heic" ||
+                    lFileExtension == ".heif"
                   ) 
                 {
                     lRet = true;
